@@ -1,0 +1,4 @@
+namespace MiteDex.Core;
+
+/// <summary>Pojmenovaná hodnota s četností.</summary>
+public record NameCount(string Name, int Count);
