@@ -68,6 +68,7 @@ public partial class MainWindow : Window
     private static string Q(string value) => ModuleRunner.Quote(value);
     private string Repair(string id) => $"Invoke-Repair -Repair {Q(id)} -Ui {Q(L.Lang)}";
     private static T Row<T>(object sender) => (T)((FrameworkElement)sender).DataContext;
+    private int Count(string sev) => Results.Count(r => r.Sev == sev);
     private Task<bool> Confirm(string title, string text) => Ui.Confirm(Host, title, text, L["btn_yes"], L["btn_no"]);
 
     // ---- Module runs -----------------------------------------------------------
@@ -146,8 +147,8 @@ public partial class MainWindow : Window
         LicenseText.Text = L["license"] + ": " + (a?.KeyExpiresUtc is { } exp
             ? L.F("license_until", exp.ToLocalTime().ToString("d")) + " · " + L.F("license_days", Math.Max(0, (int)(exp - DateTime.UtcNow).TotalDays))
             : L["license_lifetime"]);
-        int errors = Results.Count(r => r.Sev == "error"), warnings = Results.Count(r => r.Sev == "warn");
-        CountText.Text = $"{errors} {L["cnt_errors"]} · {warnings} {L["cnt_warnings"]} · {Results.Count(r => r.Sev == "ok")} {L["cnt_ok"]}";
+        int errors = Count("error"), warnings = Count("warn");
+        CountText.Text = $"{errors} {L["cnt_errors"]} · {warnings} {L["cnt_warnings"]} · {Count("ok")} {L["cnt_ok"]}";
         var time = _lastCheck?.ToString("g") ?? "";
         (HeroTitle.Text, HeroSub.Text) = _lastCheck is null ? (L["hero_none"], L["hero_none_sub"])
             : errors + warnings == 0 ? (L["hero_ok"], L.F("hero_ok_sub", time))
@@ -178,7 +179,7 @@ public partial class MainWindow : Window
         _lastCheck = DateTime.Now;
         UpdateTexts();
         if (Settings.Notifications)
-            Ui.Toast(Host, L.F("notify_issues", Results.Count(r => r.Sev == "error"), Results.Count(r => r.Sev == "warn")));
+            Ui.Toast(Host, L.F("notify_issues", Count("error"), Count("warn")));
         if (Settings.AutoSend) await SendReport();
     }
 
@@ -228,7 +229,7 @@ public partial class MainWindow : Window
         try
         {
             id = await App.Api.SendReportAsync(new ReportRequest(Environment.MachineName, L.Lang,
-                Results.Count(r => r.Sev == "error"), Results.Count(r => r.Sev == "warn"), ReportText(),
+                Count("error"), Count("warn"), ReportText(),
                 JsonSerializer.Serialize(Results.Select(r => r.ToJson()), Json.Options)));
         }
         catch (Exception ex) { ConsoleLines.Add(ex.Message); }
