@@ -5,6 +5,8 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Threading;
 using MiteDex.Core;
 
 namespace MiteDex.Client;
@@ -16,7 +18,13 @@ namespace MiteDex.Client;
 public partial class MainWindow : Window
 {
     private readonly ModuleRunner _runner = new(App.Modules);
+    /// <summary>Runs Watch-Hardware while the Hardware tab is selected, so _runner stays free for actions.</summary>
+    private readonly ModuleRunner _live = new(App.Modules);
+    private Task _watch = Task.CompletedTask;
+    /// <summary>Reloads the tickets and checks for an update every 2 minutes while the window is open.</summary>
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMinutes(2) };
     private bool _diagnosing;
+    private bool _restart;
     private DateTime? _lastCheck;
     private string? _lastReportId;
     private Ticket? _ticket;
@@ -24,9 +32,10 @@ public partial class MainWindow : Window
     public Loc L => Loc.I;
     public AppSettings Settings => App.Settings;
 
+    /// <summary>System overview rows, filled by Get-SystemInfo's info events; a row's label is info_{Key}, e.g. info_cpucores.</summary>
     public ObservableCollection<InfoItem> Info { get; } = new(new[]
     {
-        ("pc", "\uE7F4"), ("os", "\uE782"), ("cpu", "\uE7F8"), ("gpu", "\uE7F9"), ("ram", "\uE7EE"),
+        ("pc", "\uE7F4"), ("os", "\uE782"), ("cpu", "\uE7F8"), ("cpucores", "\uE7F8"), ("gpu", "\uE7F9"), ("ram", "\uE7EE"),
         ("board", "\uE7E8"), ("disk", "\uE7F1"), ("uptime", "\uE787"), ("steam", "\uE7FC"),
     }.Select(i => new InfoItem { Key = i.Item1, Glyph = i.Item2 }));
 
@@ -53,11 +62,17 @@ public partial class MainWindow : Window
         InitializeComponent();
         DataContext = this;
         (L.Lang == "en" ? LangEn : LangDe).IsChecked = true;
-        ConsolePanel.Visibility = Settings.ConsoleOpen ? Visibility.Visible : Visibility.Collapsed;
+        ConsolePanel.Visibility = Vis(Settings.ConsoleOpen);
         CollectionViewSource.GetDefaultView(Results).Filter = o => OnlyProblems.IsChecked != true || ((ResultItem)o).IsProblem;
         UpdateTexts();
+        ShowWhileEmpty(Results, DiagEmpty);
+        ShowWhileEmpty(Games, SteamNone);
+        ShowWhileEmpty(Autostart, AsNone);
+        ShowWhileEmpty(Tickets, SupEmpty);
         L.Changed += OnLangChanged;
-        Closed += (_, _) => { L.Changed -= OnLangChanged; _runner.Cancel(); };
+        _timer.Tick += async (_, _) => { await LoadTickets(); await AutoUpdate(); };
+        _timer.Start();
+        Closed += (_, _) => { L.Changed -= OnLangChanged; _timer.Stop(); _runner.Cancel(); _live.Cancel(); };
         Loaded += async (_, _) =>
         {
             if (Ui.IsRestartPending()) _ = Ui.Info(Host, L["restart_title"], L["restart_popup_pending"]);
@@ -70,17 +85,22 @@ public partial class MainWindow : Window
     private static T Row<T>(object sender) => (T)((FrameworkElement)sender).DataContext;
     private int Count(string sev) => Results.Count(r => r.Sev == sev);
     private Task<bool> Confirm(string title, string text) => Ui.Confirm(Host, title, text, L["btn_yes"], L["btn_no"]);
+    private static Visibility Vis(bool show) => show ? Visibility.Visible : Visibility.Collapsed;
+    private static void ShowWhileEmpty<T>(ObservableCollection<T> list, UIElement text) =>
+        list.CollectionChanged += (_, _) => text.Visibility = Vis(list.Count == 0);
 
     // ---- Module runs -----------------------------------------------------------
 
     /// <summary>
     /// Runs a module command, after start (e.g. clearing the page's list) once no other run is going;
-    /// false if another run is still going or the run could not start.
+    /// false if another run is still going or the run could not start. A module's restart event ends
+    /// the run with the restart question.
     /// </summary>
     private async Task<bool> Run(string label, string command, Action? start = null)
     {
         if (_runner.IsRunning) { Ui.Toast(Host, L["run_busy"], "warn"); return false; }
         start?.Invoke();
+        _restart = false;
         RunText.Text = L["running"] + ": " + label;
         RunPanel.Visibility = Visibility.Visible;
         try
@@ -94,6 +114,7 @@ public partial class MainWindow : Window
         }
         finally { RunPanel.Visibility = Visibility.Collapsed; }
         if (Settings.Notifications) Ui.Toast(Host, L.F("notify_done", label), "ok");
+        if (_restart) await AskRestart("restart_popup");
         return true;
     }
 
@@ -127,6 +148,8 @@ public partial class MainWindow : Window
             case "autostart": Autostart.Add(Read<AutostartItem>()); break;
             case "disk": Disks.Add(Read<DiskItem>()); break;
             case "hw": HwInfo.Add(Read<KeyValueItem>()); break;
+            case "steamlog": _ = Ui.Info(Host, L["steam_log"], e.Str("text")); break;
+            case "restart": _restart = true; break;
         }
     }
 
@@ -158,7 +181,26 @@ public partial class MainWindow : Window
 
     private void Tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (e.Source == Tabs && Tabs.SelectedItem == SupportTab) _ = LoadTickets();
+        if (e.Source != Tabs) return;
+        if (Tabs.SelectedItem == SupportTab) _ = LoadTickets();
+        if (Tabs.SelectedItem == HardwareTab) _watch = WatchHardware(_watch);
+        else _live.Cancel();
+    }
+
+    /// <summary>
+    /// Silent update check of the timer: applies a newer version (and relaunches) unless this
+    /// process was just updated or a run is going.
+    /// </summary>
+    private async Task AutoUpdate()
+    {
+        try
+        {
+            var info = await App.Api.GetUpdateAsync();
+            if (info is null || !Updater.IsNewer(info.Version) || Updater.JustUpdated || _runner.IsRunning) return;
+            Ui.Toast(Host, L.F("upd_auto", info.Version));
+            await Updater.ApplyAsync(info, new Progress<double>());
+        }
+        catch { }
     }
 
     // ---- Diagnose ---------------------------------------------------------------
@@ -189,14 +231,14 @@ public partial class MainWindow : Window
     {
         var item = Row<ResultItem>(sender);
         if (item.Fix.StartsWith("open:")) Ui.Open(item.Fix[5..]);
-        else if (item.Fix == "reboot") await AskRestart();
-        else await Run(item.Title, Repair(item.Fix));
+        else if (item.Fix == "reboot") await AskRestart("restart_text");
+        else if (await Run($"{L["fixing"]}: {item.Title}", Repair(item.Fix))) Ui.Toast(Host, L["fix_done"], "ok");
     }
 
-    private async Task AskRestart()
+    private async Task AskRestart(string textKey)
     {
         const int seconds = 30;
-        if (!await Ui.Confirm(Host, L["restart_title"], L["restart_text"], L["btn_restart_now"], L["btn_later"])) return;
+        if (!await Ui.Confirm(Host, L["restart_title"], L[textKey], L["btn_restart_now"], L["btn_later"])) return;
         if (!Ui.Restart(seconds, L["restart_shutdown_msg"])) return;
         await Ui.Dialog(Host, L["restart_title"], L.F("restart_countdown", seconds), (L["btn_restart_abort"], "BtnPrimary"));
         Ui.AbortRestart();
@@ -272,7 +314,7 @@ public partial class MainWindow : Window
             FixTitle.Text = L.F("gf_title", game.Name);
             (FixNone.Visibility, FixPanel.Visibility) = (Visibility.Collapsed, Visibility.Visible);
         })) return;
-        FixNone.Visibility = GameFixes.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        FixNone.Visibility = Vis(GameFixes.Count == 0);
     }
 
     private async void GameFix_Click(object sender, RoutedEventArgs e)
@@ -282,7 +324,15 @@ public partial class MainWindow : Window
         await Run(fix.Title, Repair(fix.Id));
     }
 
-    private async void Scan_Click(object sender, RoutedEventArgs e) => await Run(L["ov_scanning"], "Get-Overlays", Overlays.Clear);
+    private async void SteamLog_Click(object sender, RoutedEventArgs e) => await Run(L["steam_log"], "Get-SteamLog");
+
+    private async void FlushConfig_Click(object sender, RoutedEventArgs e) => await Run(L["btn_flushconfig"], Repair("flushconfig"));
+
+    private async void Scan_Click(object sender, RoutedEventArgs e)
+    {
+        if (await Run(L["ov_scanning"], "Get-Overlays", () => { Overlays.Clear(); OvNone.Visibility = Visibility.Collapsed; }))
+            OvNone.Visibility = Vis(Overlays.Count == 0);
+    }
 
     private async void Overlay_Click(object sender, RoutedEventArgs e)
     {
@@ -303,6 +353,30 @@ public partial class MainWindow : Window
     private async void Hardware_Click(object sender, RoutedEventArgs e) =>
         await Run(L["hw_monitor"], "Get-Hardware", () => { Disks.Clear(); HwInfo.Clear(); });
 
+    /// <summary>Starts Watch-Hardware once the previous watch has ended, if the tab is still shown.</summary>
+    private async Task WatchHardware(Task previous)
+    {
+        await previous;
+        if (!IsVisible || Tabs.SelectedItem != HardwareTab) return;
+        try
+        {
+            await _live.RunAsync("Watch-Hardware", e =>
+            {
+                if (e.Type == "ui" && e.Str("k") == "live") Dispatcher.Invoke(() => ShowLive(e));
+            });
+        }
+        catch (Exception ex) { Dispatcher.Invoke(() => ConsoleLines.Add(ex.Message)); }
+    }
+
+    /// <summary>A live event's fields are the tiles' texts; an empty field shows hw_na (hw_cputemp_na for cputemp).</summary>
+    private void ShowLive(ModuleEvent e)
+    {
+        string V(string field, string na = "hw_na") => e.Str(field) is { Length: > 0 } s ? s : L[na];
+        (LiveCpu.Text, LiveGpu.Text, LiveRam.Text, LiveVram.Text) = (V("cpu"), V("gpu"), V("ram"), V("vram"));
+        (LiveCpuTemp.Text, LiveGpuTemp.Text, LiveDisk.Text, LiveNet.Text) = (V("cputemp", "hw_cputemp_na"), V("gputemp"), V("disk"), V("net"));
+        if (e.Str("gpuW").Length > 0) LiveGpu.Text += "\n" + L.F("hw_gpu_details", e.Str("gpuW"), e.Str("gpuFan"), e.Str("gpuMhz"));
+    }
+
     private async void RamTest_Click(object sender, RoutedEventArgs e)
     {
         if (await Confirm(L["ramtest_title"], L["ramtest_text"])) Ui.Open("mdsched.exe");
@@ -314,9 +388,12 @@ public partial class MainWindow : Window
     {
         try
         {
+            var unread = Tickets.Where(t => t.T.UnreadForUser).Select(t => t.Id).ToHashSet();
             var list = await App.Api.GetTicketsAsync();
             Tickets.Clear();
             foreach (var t in list) Tickets.Add(new TicketRow(t));
+            if (Settings.Notifications && list.Any(t => t.UnreadForUser && !unread.Contains(t.Id))) Ui.Toast(Host, L["notify_reply"]);
+            NewReply.Visibility = Vis(list.Any(t => t.UnreadForUser));
         }
         catch (Exception ex) { Ui.Toast(Host, ex.Message, "error"); }
     }
@@ -327,7 +404,8 @@ public partial class MainWindow : Window
         TicketSubject.Text = t.Subject;
         Messages.Clear();
         foreach (var m in t.Messages) Messages.Add(new MsgRow(m));
-        ClosedInfo.Visibility = t.Status == "closed" ? Visibility.Visible : Visibility.Collapsed;
+        ClosedInfo.Visibility = Vis(t.Status == "closed");
+        ReportAttached.Visibility = Vis(!string.IsNullOrEmpty(t.ReportId));
         (SupSelect.Visibility, NewTicketPanel.Visibility, TicketPanel.Visibility) = (Visibility.Collapsed, Visibility.Collapsed, Visibility.Visible);
     }
 
@@ -337,6 +415,7 @@ public partial class MainWindow : Window
         try
         {
             if (await App.Api.GetTicketAsync(row.Id) is { } t) ShowTicket(t);
+            await LoadTickets();
         }
         catch (Exception ex) { Ui.Toast(Host, ex.Message, "error"); }
     }
@@ -351,6 +430,14 @@ public partial class MainWindow : Window
         if (t is null) { Ui.Toast(Host, L["send_failed"], "error"); return; }
         MessageInput.Clear();
         ShowTicket(t);
+    }
+
+    /// <summary>Enter sends, Shift+Enter makes a new line.</summary>
+    private void MessageInput_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) return;
+        e.Handled = true;
+        SendMessage_Click(sender, e);
     }
 
     private async void CloseTicket_Click(object sender, RoutedEventArgs e)
@@ -400,7 +487,7 @@ public partial class MainWindow : Window
     private void Setting_Click(object sender, RoutedEventArgs e)
     {
         Settings.Save();
-        ConsolePanel.Visibility = Settings.ConsoleOpen ? Visibility.Visible : Visibility.Collapsed;
+        ConsolePanel.Visibility = Vis(Settings.ConsoleOpen);
     }
 
     private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
