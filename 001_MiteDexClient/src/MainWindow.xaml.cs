@@ -187,20 +187,10 @@ public partial class MainWindow : Window
         else _live.Cancel();
     }
 
-    /// <summary>
-    /// Silent update check of the timer: applies a newer version (and relaunches) unless this
-    /// process was just updated or a run is going.
-    /// </summary>
+    /// <summary>The timer's update check: while no run is going, applies a newer version and relaunches.</summary>
     private async Task AutoUpdate()
     {
-        try
-        {
-            var info = await App.Api.GetUpdateAsync();
-            if (info is null || !Updater.IsNewer(info.Version) || Updater.JustUpdated || _runner.IsRunning) return;
-            Ui.Toast(Host, L.F("upd_auto", info.Version));
-            await Updater.ApplyAsync(info, new Progress<double>());
-        }
-        catch { }
+        if (!_runner.IsRunning) await Updater.AutoUpdateAsync(found: info => Ui.Toast(Host, L.F("upd_auto", info.Version)));
     }
 
     // ---- Diagnose ---------------------------------------------------------------

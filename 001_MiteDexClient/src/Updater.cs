@@ -12,14 +12,16 @@ public static class Updater
     /// <summary>Set when this process was started right after an update, so an update is not applied twice in a row.</summary>
     public static bool JustUpdated { get; set; }
 
-    /// <summary>Checks the server and silently updates if a newer version is available. Never throws.</summary>
-    public static async Task<bool> AutoUpdateAsync(IProgress<double>? progress = null)
+    /// <summary>Checks the server and silently updates if a newer version is available. Never throws.
+    /// found, if given, is told of the version before it is applied.</summary>
+    public static async Task<bool> AutoUpdateAsync(IProgress<double>? progress = null, Action<UpdateInfo>? found = null)
     {
         try
         {
             var info = await App.Api.GetUpdateAsync();
             if (info == null || !IsNewer(info.Version)) return false;
             if (JustUpdated) return false; // just updated once already – don't loop
+            found?.Invoke(info);
             await ApplyAsync(info, progress ?? new Progress<double>());
             return true; // shuts down & relaunches – this line rarely gets reached
         }
