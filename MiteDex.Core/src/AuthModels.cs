@@ -10,7 +10,7 @@ public record PasswordChangeRequest(string OldPassword, string NewPassword);
 
 public record PasswordResetResponse(string TemporaryPassword);
 
-/// <summary>Setup e-mail pro 2FA.</summary>
+/// <summary>E-mail address for setting up 2FA.</summary>
 public record EmailSetupRequest(string Email);
 
 public record EmailSetupResponse(string EmailHint);

@@ -1,4 +1,4 @@
 namespace MiteDex.Core;
 
-/// <summary>Pojmenovaná hodnota s četností.</summary>
+/// <summary>A name with how often it occurred.</summary>
 public record NameCount(string Name, int Count);
